@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -14,7 +15,7 @@ namespace Citadel.Tests
     public class JobTests : IDisposable
     {
         private readonly string temp = Directory.CreateTempSubdirectory().FullName;
-        private readonly System.Collections.Generic.List<Process> started = new();
+        private readonly List<Process> started = new();
 
         public void Dispose()
         {
