@@ -8,8 +8,8 @@ namespace Citadel
 {
     /// <summary>
     /// Command-line helper whose public methods each return one JSON object as a string; Main
-    /// prints exactly one such object per run and falls back to a full memory optimization when no
-    /// known switch is given.
+    /// prints exactly one such object per run (none for the internal --hold-timer) and falls
+    /// back to a full memory optimization when no known switch is given.
     /// </summary>
     public class Win32MemoryCleaner
     {
@@ -119,7 +119,7 @@ namespace Citadel
 
             long luid;
             success = LookupPrivilegeValue(null, privilege, out luid);
-            if (!success) return false;
+            if (!success) { CloseHandle(tokenHandle); return false; }
 
             // Exactly one privilege is enabled; Pack = 1 on the struct keeps the 64-bit LUID
             // directly after the count, with no padding.
@@ -131,7 +131,9 @@ namespace Citadel
 
             // AdjustTokenPrivileges can return true even when the privilege was not assigned, so a
             // true result does not prove the privilege is now enabled.
-            return AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            bool adjusted = AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            CloseHandle(tokenHandle);
+            return adjusted;
         }
 
         // --- Standby Cache Cleaning (NtSetSystemInformation SystemMemoryListInformation) ---
@@ -358,6 +360,40 @@ namespace Citadel
             return totalThrottled;
         }
 
+        // A timer request lasts only as long as the process that made it, and this helper exits
+        // right after printing, so a copy of the program started with --hold-timer keeps the
+        // request until the timer is turned off; the copy keeps its process id in this file.
+        private static string TimerHolderFile = Path.Combine(Path.GetTempPath(), "Win32MemoryCleaner.timer.pid");
+        private static string TimerHolderProgram = Path.ChangeExtension(typeof(Win32MemoryCleaner).Assembly.Location, OperatingSystem.IsWindows() ? ".exe" : null);
+
+        private static void StopTimerHolder()
+        {
+            try {
+                Process holder = Process.GetProcessById(int.Parse(File.ReadAllText(TimerHolderFile), Inv));
+                // The name check spares a process that has since been given the same id.
+                if (holder.ProcessName == Path.GetFileNameWithoutExtension(TimerHolderProgram)) {
+                    holder.Kill();
+                    holder.WaitForExit();
+                }
+            } catch {}
+            File.Delete(TimerHolderFile);
+        }
+
+        private static void StartTimerHolder()
+        {
+            StopTimerHolder();
+            // The copy must not keep the caller's output open: a shell start on Windows hands it
+            // no handles, and elsewhere it gets pipes of its own.
+            bool shell = OperatingSystem.IsWindows();
+            ProcessStartInfo info = new ProcessStartInfo(TimerHolderProgram, "--hold-timer") {
+                UseShellExecute = shell, WindowStyle = ProcessWindowStyle.Hidden,
+                RedirectStandardInput = !shell, RedirectStandardOutput = !shell, RedirectStandardError = !shell
+            };
+            Process holder = Process.Start(info);
+            // The copy writes its id to the file once its request is in place.
+            while (!File.Exists(TimerHolderFile) && !holder.HasExited) System.Threading.Thread.Sleep(10);
+        }
+
         public static string SetKernelTimerResolution(bool enableHighPrecision)
         {
             uint min, max, current;
@@ -371,12 +407,14 @@ namespace Citadel
                 timeBeginPeriod(1);
                 uint target = 5000; // 0.5ms
                 NtSetTimerResolution(target, true, out current);
+                StartTimerHolder();
                 double ms = current / 10000.0;
                 return "{\"success\":true,\"timerActive\":true,\"resolutionMs\":" + ms.ToString("0.0000", Inv) + 
                        ",\"minMs\":" + (min/10000.0).ToString("0.0000", Inv) + 
                        ",\"maxMs\":" + (max/10000.0).ToString("0.0000", Inv) + "}";
             } else {
                 timeEndPeriod(1);
+                StopTimerHolder();
                 // Passing false withdraws this process's resolution request; the reported value is
                 // whatever the system keeps afterwards.
                 NtSetTimerResolution(156250, false, out current); // 15.625ms
@@ -447,7 +485,7 @@ namespace Citadel
 
             return string.Format(Inv, 
                 "{{\"game\":\"{0}\",\"gameProcessesBoosted\":{1},\"backgroundProcessesThrottled\":{2},\"timerLocked\":true,\"memory\":{3}}}",
-                gameExeName, gameProcessesBoosted, processesThrottled, memoryResult);
+                gameExeName.Replace("\\", "\\\\").Replace("\"", "\\\""), gameProcessesBoosted, processesThrottled, memoryResult);
         }
 
         public static string RestoreGameSession()
@@ -530,11 +568,20 @@ namespace Citadel
                     // passed in decimal form; a non-numeric value throws and ends the run.
                     uint prio = uint.Parse(args[2]);
                     int count = SetProcessPriorityByName(args[1], prio);
-                    Console.WriteLine("{\"name\":\"" + args[1] + "\",\"updated\":" + count + "}");
+                    Console.WriteLine("{\"name\":\"" + args[1].Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"updated\":" + count + "}");
                     return;
                 } else if (args[0] == "--trim-working-sets") {
                     int count = EmptyProcessWorkingSets();
                     Console.WriteLine("{\"trimmed\":" + count + "}");
+                    return;
+                } else if (args[0] == "--hold-timer") {
+                    // Started by SetKernelTimerResolution: holds the same request, prints nothing
+                    // and runs until it is ended.
+                    uint current;
+                    timeBeginPeriod(1);
+                    NtSetTimerResolution(5000, true, out current);
+                    File.WriteAllText(TimerHolderFile, Environment.ProcessId.ToString(Inv));
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
                     return;
                 }
             }

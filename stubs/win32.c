@@ -2,11 +2,14 @@
  * Windows: it exports only the functions src/Win32MemoryCleaner.cs calls, with the signatures of
  * its DllImports (BOOL is a 4-byte int, handles are pointers), and maps each onto the live Linux
  * system. src/Win32MemoryCleaner.csproj builds it once for each of the five libraries. */
+#include <dirent.h>
 #include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <sys/resource.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 typedef int BOOL;
@@ -145,22 +148,71 @@ uint32_t NtSetSystemInformation(int infoClass, void *info, int length)
     return written ? 0 : STATUS_PRIVILEGE_NOT_HELD;
 }
 
-/* The resolution this process asked for; it lasts as long as the process. */
-static uint32_t timerCurrent = TIMER_COARSEST;
+/* Each process's timer request is a file named by its pid in TIMER_DIR, so, as on Windows, the
+ * system keeps the finest request of the processes still running, and a request ends with the
+ * process that made it. */
+#define TIMER_DIR "/tmp/win32-stub-timer"
+
+static int alive(int pid)
+{
+    char path[64], stat[512], *end;
+    FILE *f;
+    size_t n;
+    snprintf(path, sizeof path, "/proc/%d/stat", pid);
+    if (!(f = fopen(path, "r"))) return 0;
+    n = fread(stat, 1, sizeof stat - 1, f);
+    fclose(f);
+    stat[n] = 0;
+    end = strrchr(stat, ')');
+    return end && end[2] != 'Z';
+}
+
+static uint32_t timerSystem(void)
+{
+    uint32_t best = TIMER_COARSEST, value;
+    struct dirent *e;
+    char path[300];
+    FILE *f;
+    DIR *d = opendir(TIMER_DIR);
+    if (!d) return best;
+    while ((e = readdir(d))) {
+        if (e->d_name[0] == '.') continue;
+        snprintf(path, sizeof path, TIMER_DIR "/%s", e->d_name);
+        if (!alive(atoi(e->d_name))) {
+            unlink(path);
+            continue;
+        }
+        if ((f = fopen(path, "r"))) {
+            if (fscanf(f, "%u", &value) == 1 && value < best) best = value;
+            fclose(f);
+        }
+    }
+    closedir(d);
+    return best;
+}
 
 int NtQueryTimerResolution(uint32_t *minimum, uint32_t *maximum, uint32_t *current)
 {
     *minimum = TIMER_COARSEST;
     *maximum = TIMER_FINEST;
-    *current = timerCurrent;
+    *current = timerSystem();
     return 0;
 }
 
 int NtSetTimerResolution(uint32_t desired, BOOL set, uint32_t *current)
 {
-    if (!set) timerCurrent = TIMER_COARSEST;
-    else timerCurrent = desired < TIMER_FINEST ? TIMER_FINEST : desired > TIMER_COARSEST ? TIMER_COARSEST : desired;
-    *current = timerCurrent;
+    char path[64];
+    FILE *f;
+    snprintf(path, sizeof path, TIMER_DIR "/%d", (int)getpid());
+    if (!set) unlink(path);
+    else {
+        mkdir(TIMER_DIR, 0777);
+        if ((f = fopen(path, "w"))) {
+            fprintf(f, "%u\n", desired < TIMER_FINEST ? TIMER_FINEST : desired > TIMER_COARSEST ? TIMER_COARSEST : desired);
+            fclose(f);
+        }
+    }
+    *current = timerSystem();
     return 0;
 }
 

@@ -33,6 +33,16 @@ namespace Citadel.Tests
             return output.ToString().Trim();
         }
 
+        /// <summary>Runs the built program in a process of its own, which ends after printing.</summary>
+        private static string RunProcess(params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.ChangeExtension(typeof(Win32MemoryCleaner).Assembly.Location, null), args) { RedirectStandardOutput = true };
+            using Process p = Process.Start(info);
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output.Trim();
+        }
+
         private static JsonElement RunJson(params string[] args) => JsonDocument.Parse(Run(args)).RootElement;
 
         /// <summary>Starts a copy of /bin/sleep saved under the given name, so that is its process name.</summary>
@@ -144,11 +154,12 @@ namespace Citadel.Tests
         }
 
         [Fact]
-        public void TimerResolutionIsSetQueriedAndReleased()
+        public void TimerResolutionOutlivesTheRunThatSetsItUntilReleased()
         {
-            Assert.Equal("{\"success\":true,\"timerActive\":true,\"resolutionMs\":0.5000,\"minMs\":15.6250,\"maxMs\":0.5000}", Run("--timer-res", "1"));
+            Assert.Equal("{\"success\":true,\"timerActive\":true,\"resolutionMs\":0.5000,\"minMs\":15.6250,\"maxMs\":0.5000}", RunProcess("--timer-res", "1"));
             Assert.Equal("{\"currentMs\":0.5000,\"minMs\":15.6250,\"maxMs\":0.5000}", Run("--query-timer"));
             Assert.Equal("{\"success\":true,\"timerActive\":false,\"resolutionMs\":15.6250}", Run("--timer-res", "0"));
+            Assert.Equal("{\"currentMs\":15.6250,\"minMs\":15.6250,\"maxMs\":0.5000}", Run("--query-timer"));
         }
 
         [Fact]
