@@ -66,7 +66,7 @@ namespace Citadel
         /// Combines set-quota and query-information rights, the access EmptyWorkingSet needs on the
         /// target handle.
         /// </summary>
-        private const uint PROCESS_TRIM_ACCESS = 0x0100 | 0x0400;
+        private const uint PROCESS_TRIM_ACCESS = PROCESS_SET_QUOTA | PROCESS_QUERY_INFORMATION;
 
         // Performance: CPU Priority Class constants
         public const uint PRIORITY_IDLE = 0x00000040;
