@@ -14,7 +14,7 @@ namespace Citadel
     public class Win32MemoryCleaner
     {
         // --- Core Structures and Constants ---
-        // Performance Optimization: Pre-cache CultureInfo.InvariantCulture to avoid property-call overhead
+        // Pre-cache CultureInfo.InvariantCulture to avoid property-call overhead
         private static System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
@@ -68,7 +68,7 @@ namespace Citadel
         /// </summary>
         private const uint PROCESS_TRIM_ACCESS = PROCESS_SET_QUOTA | PROCESS_QUERY_INFORMATION;
 
-        // Performance: CPU Priority Class constants
+        // CPU Priority Class constants
         public const uint PRIORITY_IDLE = 0x00000040;
         public const uint PRIORITY_BELOW_NORMAL = 0x00004000;
         public const uint PRIORITY_NORMAL = 0x00000020;
@@ -245,7 +245,7 @@ namespace Citadel
             return trimmedCount;
         }
 
-        // --- Elite All-in-One Optimization Hook (JSON Output) ---
+        // --- All-in-One Optimization (JSON Output) ---
         public static string PerformFullOptimization()
         {
             ulong beforeStandby = GetStandbyCacheBytes();
@@ -303,7 +303,7 @@ namespace Citadel
             );
         }
 
-        // --- Singular Process Priority & Thread Priority Matrix (GHOST) ---
+        // --- Process Priority ---
         public static bool SetProcessPriority(int pid, uint priorityClass)
         {
             IntPtr handle = OpenProcess(PROCESS_SET_INFORMATION | PROCESS_QUERY_INFORMATION, false, pid);
@@ -341,7 +341,7 @@ namespace Citadel
             return count;
         }
 
-        // --- Elite Game Session Management (Resonance) ---
+        // --- Game Session Management ---
         public static int ThrottleBackgroundProcesses(bool enable)
         {
             string[] procs = new string[] {
@@ -498,7 +498,7 @@ namespace Citadel
                 restored);
         }
 
-        // Running Game Check Hook
+        // Running Game Check
         public static string FindRunningGame(string gameNamesCsv)
         {
             if (string.IsNullOrEmpty(gameNamesCsv)) return "";
