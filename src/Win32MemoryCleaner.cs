@@ -323,15 +323,15 @@ namespace Citadel
         public static int SetProcessPriorityByName(string processName, uint priorityClass)
         {
             int count = 0;
-            string safeName = processName.ToLowerInvariant();
+            string targetName = processName.ToLowerInvariant();
             // Names are compared in lower case without ".exe", because ProcessName never carries
             // the extension: "Game.EXE" matches the process "game".
-            if (safeName.EndsWith(".exe")) safeName = safeName.Substring(0, safeName.Length - 4);
+            if (targetName.EndsWith(".exe")) targetName = targetName.Substring(0, targetName.Length - 4);
 
             Process[] procs = Process.GetProcesses();
             for (int i = 0; i < procs.Length; i++) {
                 try {
-                    if (procs[i].ProcessName.ToLowerInvariant() == safeName) {
+                    if (procs[i].ProcessName.ToLowerInvariant() == targetName) {
                         if (SetProcessPriority(procs[i].Id, priorityClass)) {
                             count++;
                         }
@@ -344,7 +344,7 @@ namespace Citadel
         // --- Game Session Management ---
         public static int ThrottleBackgroundProcesses(bool enable)
         {
-            string[] procs = new string[] {
+            string[] processNames = new string[] {
                 "chrome", "msedge", "firefox", "opera", "brave", "discord", 
                 "spotify", "epicgameslauncher", "steamwebhelper", "battle.net", 
                 "origin", "eadesktop", "torrent", "qbittorrent", "utorrent"
@@ -354,8 +354,8 @@ namespace Citadel
             // to whatever class they had before.
             uint priority = enable ? PRIORITY_BELOW_NORMAL : PRIORITY_NORMAL;
             int totalThrottled = 0;
-            for (int i = 0; i < procs.Length; i++) {
-                totalThrottled += SetProcessPriorityByName(procs[i], priority);
+            for (int i = 0; i < processNames.Length; i++) {
+                totalThrottled += SetProcessPriorityByName(processNames[i], priority);
             }
             return totalThrottled;
         }
