@@ -405,8 +405,7 @@ namespace Citadel
                 // The begin and end calls must pair with the same period value, so both branches
                 // pass 1.
                 timeBeginPeriod(1);
-                uint target = 5000; // 0.5ms
-                NtSetTimerResolution(target, true, out current);
+                NtSetTimerResolution(5000, true, out current); // 0.5ms
                 StartTimerHolder();
                 double ms = current / 10000.0;
                 return "{\"success\":true,\"timerActive\":true,\"resolutionMs\":" + ms.ToString("0.0000", Inv) + 
